@@ -314,13 +314,11 @@ namespace JI4516A_NET
                         return -1;
                     }
 
-                    var containsChar0 = rxDataStr.Contains('!');       //是否有 '!'
-                    if (containsChar0)     //代表執行OK
+                    if (rxDataStr.Contains('!'))     //是否有 '!'，代表執行OK
                     {
                         return 0;
                     }
-                    var containsChar1 = rxDataStr.Contains('?');       //是否有 '?'
-                    if (containsChar1)     //代表執行有錯誤
+                    if (rxDataStr.Contains('?'))     //是否有 '?'，代表執行有錯誤
                     {
                         return -1;
                     }
@@ -390,14 +388,12 @@ namespace JI4516A_NET
                         return -1;
                     }
                     recDataStr = recDataStr + rxDataStr;
-                    var containsChar = recDataStr.Contains('!');       //是否有 '!'
-                    if (containsChar)     //代表執行OK
+                    if (recDataStr.Contains('!'))     //是否有 '!'，代表執行OK
                     {
                         recDataStr = recDataStr.TrimEnd('!');       //會將字串結尾的 '!' 拿掉
                         return 0;
                     }
-                    var containsChar1 = recDataStr.Contains('?');       //是否有 '?'
-                    if (containsChar1)     //代表執行有錯誤
+                    if (recDataStr.Contains('?'))     //是否有 '?'，代表執行有錯誤
                     {
                         return -1;
                     }
