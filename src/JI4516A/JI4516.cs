@@ -38,7 +38,7 @@ namespace JI4516A_NET
 
             for (uint i = 0; i < FTDIDeviceCount; i++)
             {
-                string deviceDescription = ftdiDeviceList[i].Description.ToString();
+                string deviceDescription = ftdiDeviceList[i].Description;
                 if (deviceDescription.Contains("JI-4516") && ftdiDeviceList[i].ftHandle == IntPtr.Zero)
                 {
                     string serialNumber = ftdiDeviceList[i].SerialNumber;
@@ -115,7 +115,7 @@ namespace JI4516A_NET
             int totalCnt = 0;
             for (uint i = 0; i < FTDIDeviceCount; i++)
             {
-                string strDescription = ftdiDevice[i].Description.ToString();
+                string strDescription = ftdiDevice[i].Description;
                 if (strDescription.Contains("JI-4516"))
                 {
                     totalCnt++;
@@ -159,7 +159,7 @@ namespace JI4516A_NET
             int bitWeight = 1;
             for (int i = 0; i < FTDIDeviceCount; i++)
             {
-                string strDescription = ftdiDevice[i].Description.ToString();
+                string strDescription = ftdiDevice[i].Description;
                 if (strDescription.Contains("JI-4516"))
                 {
                     totalCnt |= bitWeight;
@@ -200,14 +200,14 @@ namespace JI4516A_NET
             }
 
 
-            string strDescription = ftdiDevice[deviceNumber].Description.ToString();
+            string strDescription = ftdiDevice[deviceNumber].Description;
             if (!strDescription.Contains("JI-4516"))
             {
                 return -1;
             }
             if (ftdiDevice[deviceNumber].ftHandle == IntPtr.Zero)
             {
-                serialNumber = ftdiDevice[deviceNumber].SerialNumber.ToString();
+                serialNumber = ftdiDevice[deviceNumber].SerialNumber;
 
                 return 0;
             }
