@@ -155,18 +155,18 @@ namespace JI4516A_NET
             }
 
 
-            int totalCnt = 0;
+            int locationMask = 0;
             int bitWeight = 1;
             for (int i = 0; i < FTDIDeviceCount; i++)
             {
                 string strDescription = ftdiDevice[i].Description;
                 if (strDescription.Contains("JI-4516"))
                 {
-                    totalCnt |= bitWeight;
+                    locationMask |= bitWeight;
                 }
                 bitWeight <<= 1;
             }
-            USBLocation = totalCnt;
+            USBLocation = locationMask;
             return 0;
         }
 
